@@ -37,6 +37,8 @@ using Il2CppScheduleOne.VoiceOver;
 using Il2CppScheduleOne.PlayerTasks;
 using Il2CppScheduleOne.Misc;
 
+[assembly: MelonInfo(typeof(QualityMod.QualityMod), QualityMod.BuildInfo.Name, QualityMod.BuildInfo.Version, QualityMod.BuildInfo.Author, QualityMod.BuildInfo.DownloadLink)]
+
 namespace QualityMod
 {
     public static class BuildInfo
