@@ -163,10 +163,10 @@ namespace QualityMod
                 // at 1.0.
                 foreach (var item in items)
                 {
-                    var productItemInstance3 = item.TryCast<ProductItemInstance>();
-                    if (productItemInstance3 != null)
+                    var productItem = item.TryCast<ProductItemInstance>();
+                    if (productItem != null)
                     {
-                        float scalar = CustomerData.GetQualityScalar(productItemInstance3.Quality);
+                        float scalar = CustomerData.GetQualityScalar(productItem.Quality);
                         if (scalar < lowestScalar)
                         {
                             lowestScalar = scalar;
@@ -244,11 +244,11 @@ namespace QualityMod
                     bonusPayments.Add(new Contract.BonusPayment("Generosity Bonus", 10f * (numProductsSubmitted - totalQuantityInList)));
                 }
 
-                var AcceptTime = contract.AcceptTime;
+                var acceptTime = contract.AcceptTime;
                 // Delivery counts as quick when it falls between acceptance and one hour after the
                 // window opens, on the accept day.
-                var minAccept = new GameDateTime(AcceptTime.elapsedDays, TimeManager.AddMinutesTo24HourTime(contract.DeliveryWindow.WindowStartTime, 60));
-                var currentDateWithinRange = NetworkSingleton<TimeManager>.Instance.IsCurrentDateWithinRange(AcceptTime, minAccept);
+                var minAccept = new GameDateTime(acceptTime.elapsedDays, TimeManager.AddMinutesTo24HourTime(contract.DeliveryWindow.WindowStartTime, 60));
+                var currentDateWithinRange = NetworkSingleton<TimeManager>.Instance.IsCurrentDateWithinRange(acceptTime, minAccept);
                 if (currentDateWithinRange && giveBonuses)
                 {
                     bonusPayments.Add(new Contract.BonusPayment("Quick Delivery Bonus", contract.Payment * 0.1f));
