@@ -205,7 +205,7 @@ namespace QualityMod
 
                 // The relation delta is read before ChangeRelationship and passed to the
                 // completion popup.
-                var WasActiveDealer = __instance.NPC.RelationData.RelationDelta;
+                var originalRelationshipDelta = __instance.NPC.RelationData.RelationDelta;
                 var relationshipChange = CustomerSatisfaction.GetRelationshipChange(satisfaction);
 
                 // Calculate affinity bonus
@@ -229,8 +229,8 @@ namespace QualityMod
                 __instance.NPC.RelationData.ChangeRelationship(relationshipImpact, true);
 
                 var bonusPayments = new Il2CppSystem.Collections.Generic.List<Contract.BonusPayment>();
-                var curfewManager = NetworkSingleton<CurfewManager>.Instance.IsCurrentlyActive;
-                if (curfewManager && giveBonuses)
+                var curfewActive = NetworkSingleton<CurfewManager>.Instance.IsCurrentlyActive;
+                if (curfewActive && giveBonuses)
                 {
                     // The curfew and quick-delivery bonuses are fractions of the base payment. On
                     // a 100 payment that is 20 and 10.
@@ -247,8 +247,8 @@ namespace QualityMod
                 var acceptTime = contract.AcceptTime;
                 // Delivery counts as quick when it falls between acceptance and one hour after the
                 // window opens, on the accept day.
-                var minAccept = new GameDateTime(acceptTime.elapsedDays, TimeManager.AddMinutesTo24HourTime(contract.DeliveryWindow.WindowStartTime, 60));
-                var currentDateWithinRange = NetworkSingleton<TimeManager>.Instance.IsCurrentDateWithinRange(acceptTime, minAccept);
+                var quickDeliveryEnd = new GameDateTime(acceptTime.elapsedDays, TimeManager.AddMinutesTo24HourTime(contract.DeliveryWindow.WindowStartTime, 60));
+                var currentDateWithinRange = NetworkSingleton<TimeManager>.Instance.IsCurrentDateWithinRange(acceptTime, quickDeliveryEnd);
                 if (currentDateWithinRange && giveBonuses)
                 {
                     bonusPayments.Add(new Contract.BonusPayment("Quick Delivery Bonus", contract.Payment * 0.1f));
@@ -261,8 +261,8 @@ namespace QualityMod
                 {
                     // This is added as its own bonus line rather than multiplied into the payment.
                     // For example, 3 tiers at 10% on a 200 payment adds 60.
-                    float qualityBonusTotal = tiersAboveStandard * qualityBonusPercent / 100f;
-                    float qualityBonusAmount = contract.Payment * qualityBonusTotal;
+                    float qualityBonusFraction = tiersAboveStandard * qualityBonusPercent / 100f;
+                    float qualityBonusAmount = contract.Payment * qualityBonusFraction;
                     bonusPayments.Add(new Contract.BonusPayment("Quality Bonus", qualityBonusAmount));
 
                     MelonLogger.Msg($"Tiers above standard: {tiersAboveStandard} ({tiersAboveStandard * qualityBonusPercent}% bonus), Bonus: ${qualityBonusAmount.ToString("F2")}");
@@ -289,7 +289,7 @@ namespace QualityMod
 
                 if (outcome == HandoverScreen.EHandoverOutcome.Finalize && handoverByPlayer)
                 {
-                    Singleton<DealCompletionPopup>.Instance.PlayPopup(__instance, satisfaction, WasActiveDealer, contract.Payment, bonusPayments);
+                    Singleton<DealCompletionPopup>.Instance.PlayPopup(__instance, satisfaction, originalRelationshipDelta, contract.Payment, bonusPayments);
                 }
 
                 // This runs for dealers as well, so dealer deals also reset the customer's
@@ -307,8 +307,8 @@ namespace QualityMod
 
                 // Total pay is clamped at zero, since negative config percentages could otherwise
                 // push it below zero.
-                float clamp = Mathf.Clamp(contract.Payment + totalBonus, 0f, float.MaxValue);
-                __instance.ProcessHandoverServerSide(outcome, items, handoverByPlayer, clamp, contract.ProductList, satisfaction, networkObject);
+                float totalPayment = Mathf.Clamp(contract.Payment + totalBonus, 0f, float.MaxValue);
+                __instance.ProcessHandoverServerSide(outcome, items, handoverByPlayer, totalPayment, contract.ProductList, satisfaction, networkObject);
 
                 return false;
             }
