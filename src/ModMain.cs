@@ -152,12 +152,11 @@ namespace QualityMod
                 float addictiveness = 0f;
                 EDrugType drugType = default;
                 int numProductsSubmitted = 0;
-                float lowestScalar;
 
                 var satisfaction = Mathf.Clamp01(__instance.EvaluateDelivery(contract, items, ref addictiveness, ref drugType, ref numProductsSubmitted));
 
                 // Calculate lowest quality dynamically from submitted items
-                lowestScalar = 1.0f;
+                float lowestScalar = 1.0f;
                 // The lowest-quality product sets the tier for the whole delivery, so one weaker
                 // item cancels the bonus from better ones. With no product items the scalar stays
                 // at 1.0.
@@ -209,7 +208,7 @@ namespace QualityMod
                 var relationshipChange = CustomerSatisfaction.GetRelationshipChange(satisfaction);
 
                 // Calculate affinity bonus
-                float baseAffinityChange = relationshipChange * 0.2f * UnityEngine.Mathf.Lerp(0.75f, 1.5f, addictiveness);
+                float baseAffinityChange = relationshipChange * 0.2f * Mathf.Lerp(0.75f, 1.5f, addictiveness);
                 float affinityMultiplier = 1.0f;
                 if (tiersAboveStandard > 0)
                 {
