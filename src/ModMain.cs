@@ -62,7 +62,7 @@ namespace QualityMod
 
         public override void OnInitializeMelon()
         {
-            MelonLogger.Msg("Epicurean v1.3.0 loaded! :3");
+            MelonLogger.Msg($"{BuildInfo.Name} v{BuildInfo.Version} loaded! :3");
             LoadConfig();
         }
 
