@@ -269,7 +269,7 @@ namespace Il2CppScheduleOne.Economy
         public float? PaidTotal;
         public NetworkObject PaidDealer;
 
-        public float EvaluateDelivery(Contract contract, Il2CppItems providedItems, ref float highestAddiction, ref EDrugType mainTypeType, ref int matchedProductCount)
+        public float EvaluateDelivery(Contract contract, Il2CppItems providedItems, ref float highestAddiction, ref EDrugType mainDrugType, ref int matchedProductCount)
         {
             foreach (var item in providedItems)
             {
@@ -280,7 +280,7 @@ namespace Il2CppScheduleOne.Economy
                 }
                 if (matchedProductCount == 0)
                 {
-                    mainTypeType = product.DrugType;
+                    mainDrugType = product.DrugType;
                 }
                 highestAddiction = System.Math.Max(highestAddiction, product.Addictiveness);
                 matchedProductCount++;
